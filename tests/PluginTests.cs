@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using BepInEx;
-using BetterMouseCursor;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
