@@ -60,9 +60,9 @@ namespace BetterMouseCursor
 
         private static readonly string[] SupportedExtensions = new string[] { ".png", ".jpg", ".jpeg" };
         private static readonly Dictionary<string, CursorPreset> presets = new Dictionary<string, CursorPreset>(StringComparer.OrdinalIgnoreCase);
-        private static string[] cursorOptions = new string[] { "Default" };
+        private static string[] cursorOptions = new string[] { DefaultOption };
         private static Dictionary<string, string> cursorFilesByOption = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private static float cursorSize = 32f;
+        private static float cursorSize = DefaultCursorSize;
         private static Vector2 hotspot = Vector2.zero;
         private static int lastWarpFrame = -10;
 
@@ -949,7 +949,7 @@ namespace BetterMouseCursor
         {
             public int HotspotX;
             public int HotspotY;
-            public float Size = 32f;
+            public float Size = DefaultCursorSize;
         }
     }
 }
