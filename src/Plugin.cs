@@ -577,9 +577,7 @@ namespace BetterMouseCursor
         /// </summary>
         private void RescanCursorOptions()
         {
-            Dictionary<string, string> filesByOption;
-            string[] options = BuildCursorOptions(out filesByOption);
-            cursorFilesByOption = filesByOption;
+            string[] options = BuildCursorOptions(out cursorFilesByOption);
             bool changed = options.Length != cursorOptions.Length;
             for (int i = 0; !changed && i < options.Length; i++)
             {
