@@ -551,7 +551,7 @@ namespace BetterMouseCursor
                 // The limit counts "Default", so at most 99 images are listed.
                 if (options.Count >= MaxCursorOptions)
                 {
-                    Logger.LogWarning(string.Format("More than {0} images in '{1}' — ", MaxCursorOptions - 1, CursorFolder) + "the rest are not listed in the CursorFile dropdown.");
+                    Logger.LogWarning(string.Format("More than {0} images in '{1}' — the rest are not listed in the CursorFile dropdown.", MaxCursorOptions - 1, CursorFolder));
                     break;
                 }
                 string option = Path.GetFileNameWithoutExtension(fileName);
