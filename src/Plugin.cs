@@ -521,7 +521,7 @@ namespace BetterMouseCursor
         /// "Default" always comes first. Files are sorted case-insensitively so the list order
         /// stays stable across rescans. An image is named by its file name without the extension
         /// unless that name is empty, "Default", or already taken, in which case the full file name
-        /// is used. For example, arrow.png and arrow.jpg become "arrow" and "arrow.jpg".
+        /// is used. For example, arrow.jpg and arrow.png become "arrow" and "arrow.png".
         /// </summary>
         private static string[] BuildCursorOptions(out Dictionary<string, string> filesByOption)
         {
