@@ -21,7 +21,7 @@ namespace BetterMouseCursor
     [MycoModAttribute(null, ModFlags.ClientOnly)]
     public class Plugin : BaseUnityPlugin
     {
-        internal static ManualLogSource Logger;
+        internal static new ManualLogSource Logger;
 
         private const string DefaultOption = "Default";
         private const int MaxCursorOptions = 100;
